@@ -25,6 +25,7 @@ namespace SqlServerStandIn
             0x03, 0x00, 0x22, 0x00, 0x00, 0x04, 0x00, 0x22, 0x00, 0x01, 0xFF, 0x0F, 0x00, 0x07, 0xD0, 0x00, 0x00, 0x02, 0x00, 0x00 };
         private static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
         private const int PacketSize = 8000;
+        private const string ServerName = "SqlServerStandIn";
         private readonly TcpListener listener;
         private readonly Dictionary<string, SqliteConnection> databases = new Dictionary<string, SqliteConnection>(StringComparer.OrdinalIgnoreCase);
 
@@ -136,11 +137,10 @@ namespace SqlServerStandIn
             writer.Write((byte)5);
             writer.Write(Collation);
             writer.Write((byte)0);
-            string program = "SqlServerStandIn";
             writer.Write((byte)0xAD);
-            writer.Write((ushort)(10 + 2 * program.Length));
+            writer.Write((ushort)(10 + 2 * ServerName.Length));
             writer.Write(new byte[] { 0x01, 0x74, 0x00, 0x00, 0x04 });
-            BVarChar(writer, program);
+            BVarChar(writer, ServerName);
             writer.Write(new byte[] { 0x0F, 0x00, 0x07, 0xD0 });
             EnvChange(writer, 4, PacketSize.ToString(), "4096");
             Done(writer, 0xFD, 0, 0, 0);
@@ -152,6 +152,7 @@ namespace SqlServerStandIn
             BinaryReader reader = new BinaryReader(new MemoryStream(message));
             reader.ReadBytes(reader.ReadInt32() - 4);
             byte done = rpc ? (byte)0xFF : (byte)0xFD;
+            byte last = rpc ? (byte)0xFE : (byte)0xFD;
             lock (database)
             {
                 try
@@ -201,23 +202,22 @@ namespace SqlServerStandIn
                         writer.Write((byte)0x79);
                         writer.Write(0);
                     }
-                    Done(writer, rpc ? (byte)0xFE : (byte)0xFD, 0, 0, 0);
+                    Done(writer, last, 0, 0, 0);
                 }
                 catch (Exception exception)
                 {
                     writer.BaseStream.SetLength(0);
-                    string server = "SqlServerStandIn";
                     writer.Write((byte)0xAA);
-                    writer.Write((ushort)(14 + 2 * (exception.Message.Length + server.Length)));
+                    writer.Write((ushort)(14 + 2 * (exception.Message.Length + ServerName.Length)));
                     writer.Write(50000);
                     writer.Write((byte)1);
                     writer.Write((byte)16);
                     writer.Write((ushort)exception.Message.Length);
                     writer.Write(Encoding.Unicode.GetBytes(exception.Message));
-                    BVarChar(writer, server);
+                    BVarChar(writer, ServerName);
                     BVarChar(writer, "");
                     writer.Write(0);
-                    Done(writer, rpc ? (byte)0xFE : (byte)0xFD, 0x02, 0, 0);
+                    Done(writer, last, 0x02, 0, 0);
                 }
             }
         }

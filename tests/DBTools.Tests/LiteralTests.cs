@@ -6,7 +6,7 @@ using Xunit;
 namespace De.TaltaVik.Tests
 {
     /// <summary>
-    /// The jobs that need no server: SQL literals, MakeDate and the DBNull helpers.
+    /// The calls that need no server: SQL literals, MakeDate and the DBNull helpers.
     /// </summary>
     public class LiteralTests
     {
